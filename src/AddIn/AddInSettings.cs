@@ -16,6 +16,15 @@ namespace AddIn.Service.AddIn
     /// </summary>
     public class AddInSettings
     {
+        // The INI file that the add-in leaves in the user's EmailSec folder, its section and its keys.
+        public const string LocalIniFileName = "EmailSec.ini";
+        public const string SectionName = "EmailSec";
+        public const string AKey_Subscriber_UID = "Subscriber_UID";
+        public const string AKey_Subscriber_OID = "Subscriber_OID";
+        public const string AKey_Computer_UID = "Computer_UID";
+        public const string AKey_Computer_OID = "Computer_OID";
+        public const string AKey_Computer_OID_For_Reports = "Computer_OID_For_Reports";
+
         private bool _usePMForNetworkAndAnalysis;
 
         private bool _autoApproveSafeSender;
