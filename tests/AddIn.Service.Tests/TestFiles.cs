@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using AddIn.Service.AddIn;
 
 namespace AddIn.Service.Tests
@@ -35,6 +36,41 @@ namespace AddIn.Service.Tests
             if (closedPort == 0)
                 closedPort = FreePort();
             return closedPort;
+        }
+
+        static string standInUrl;
+
+        /// <summary>
+        /// Starts the EmailSec stand-in once, on a free loopback port with the data file that ships
+        /// with it, and points GlobalSettings.ini at it. Returns its address.
+        /// </summary>
+        public static string StartEmailSecStandIn()
+        {
+            if (standInUrl == null)
+            {
+                int port = FreePort();
+                string prefix = "http://127.0.0.1:" + port + "/";
+                string data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json");
+                new Thread(() => EmailSecServer.Program.Main(new[] { prefix, data })) { IsBackground = true }.Start();
+                for (int i = 0; i < 50 && !IsListening(port); i++)
+                    Thread.Sleep(100);
+                standInUrl = prefix;
+            }
+            WriteGlobalSettings(standInUrl + "api", "action=");
+            return standInUrl;
+        }
+
+        static bool IsListening(int port)
+        {
+            try
+            {
+                using (new TcpClient("127.0.0.1", port))
+                    return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
         }
 
         public static string NewFolder()
