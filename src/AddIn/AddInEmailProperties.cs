@@ -165,7 +165,7 @@ namespace AddIn.Service.AddIn
                                     if (jsonObject.data[domainItem.domain] != null)
                                     {
                                         //give the category from the server response or set it to unknown if it is empty
-                                        if (jsonObject.data[domainItem.domain] == null || (jsonObject.data[domainItem.domain] != null && string.IsNullOrEmpty(jsonObject.data[domainItem.domain].category as string)))
+                                        if (jsonObject.data[domainItem.domain] == null || (jsonObject.data[domainItem.domain] != null && string.IsNullOrEmpty((string)jsonObject.data[domainItem.domain].category)))
                                             domainItem.category = "Not in GTI database yet";
                                         else
                                             domainItem.category = jsonObject.data[domainItem.domain].category;
