@@ -382,7 +382,8 @@ namespace AddIn.Service.AddIn
                 // Captured before populating, because PopulateObject overwrites it.
                 bool previousUsePMForNetworkAndAnalysis = this.usePMForNetworkAndAnalysis;
 
-                JsonConvert.PopulateObject(settingsAsJson, this);
+                // Lists are replaced, so items that the server dropped do not stay in force.
+                JsonConvert.PopulateObject(settingsAsJson, this, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
 
                 dynamic settingsJson = JToken.Parse(settingsAsJson);
 
