@@ -53,5 +53,52 @@ namespace AddIn.Service.Tests
             Assert.False((bool)temporary["domains"][0]["links"][0]["isLinkHtmlSuspiciousByTag"]);
             Assert.True((bool)final["domains"][0]["links"][0]["isLinkHtmlSuspiciousByTag"]);
         }
+
+        [Fact]
+        public void UnknownAndEmptyServerCategoriesStayNotInGtiDatabase()
+        {
+            TestFiles.StartEmailSecStandIn();
+            var functions = new AddInFunctions();
+            functions.InitializeProcess();
+            var email = new AddInEmailProperties();
+            JsonConvert.PopulateObject(@"{""domains"":[{""domain"":""unrated.example"",""category"":"""",""isSenderDomain"":true,""links"":[
+                {""href"":""http://unknown.example/"",""domain"":""unknown.example"",""category"":""""}]}]}", email);
+
+            email.GetCategories(functions.GlobalServerSettings.phishing_email_addin_trusted_domains, functions.GlobalServerSettings.queryTimeout);
+
+            Assert.Equal("Not in GTI database yet", email.domains[0].category);
+            Assert.Equal("Not in GTI database yet", email.domains[0].links[0].category);
+        }
+
+        [Fact]
+        public void CategoryFlagsIgnoreCaseAndSkipExceptedDomains()
+        {
+            var email = new AddInEmailProperties();
+            email.domains.Add(new AddInDomainType { domain = "a.example", category = "malicious sites", isInExceptionList = true });
+            email.domains.Add(new AddInDomainType { domain = "b.example", category = "GAMBLING" });
+
+            email.CheckForHarmfulAndNotificationCatagories(new List<string> { "Malicious Sites" }, new List<string> { "Gambling" });
+
+            Assert.False(email.isHarmfulDomainCategoryFound);
+            Assert.True(email.isNotificationDomainCategoryFound);
+        }
+
+        [Fact]
+        public void FormCheckIsSkippedForSafeSendersAndEmailsOverTheUrlLimit()
+        {
+            var settings = new AddInSettings { html_form_analysis_S = true, hunterMaximumURLCountToPerformFormAnalysis = 1 };
+            var email = new AddInEmailProperties();
+            var domain = new AddInDomainType { domain = "a.example" };
+            domain.links.Add(new AddInLinkType { href = "http://a.example/1", domain = "a.example" });
+            domain.links.Add(new AddInLinkType { href = "http://a.example/2", domain = "a.example" });
+            email.domains.Add(domain);
+
+            email.AnalyzeURLSForHtmlForm(settings);
+            settings.hunterMaximumURLCountToPerformFormAnalysis = 0;
+            email.isSenderSafe = true;
+            email.AnalyzeURLSForHtmlForm(settings);
+
+            Assert.DoesNotContain(domain.links, l => l.isUrlAnalyzed);
+        }
     }
 }
