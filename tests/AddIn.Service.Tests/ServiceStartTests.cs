@@ -14,11 +14,12 @@ namespace AddIn.Service.Tests
         [Fact]
         public void InitializeProcessSetsTheQueryUrlFromGlobalSettings()
         {
-            TestFiles.WriteGlobalSettings("http://127.0.0.1:" + TestFiles.ClosedPort() + "/api", "key=1&action=");
+            string address = "http://127.0.0.1:" + TestFiles.FreePort() + "/api";
+            TestFiles.WriteGlobalSettings(address, "key=1&action=");
 
             new AddInFunctions().InitializeProcess();
 
-            Assert.Equal("http://127.0.0.1:" + TestFiles.ClosedPort() + "/api?key=1&action=", AddInFunctions.EmailSecQueryURL);
+            Assert.Equal(address + "?key=1&action=", AddInFunctions.EmailSecQueryURL);
         }
 
         [Fact]
@@ -27,7 +28,7 @@ namespace AddIn.Service.Tests
             File.Delete(TestFiles.GlobalSettingsPath);
             Assert.ThrowsAny<Exception>(() => new AddInFunctions().InitializeProcess());
 
-            TestFiles.WriteGlobalSettings("http://127.0.0.1:" + TestFiles.ClosedPort() + "/api", "");
+            TestFiles.WriteGlobalSettings("http://127.0.0.1:" + TestFiles.FreePort() + "/api", "");
             Assert.ThrowsAny<Exception>(() => new AddInFunctions().InitializeProcess());
         }
 

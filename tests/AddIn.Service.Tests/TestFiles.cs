@@ -17,6 +17,9 @@ namespace AddIn.Service.Tests
             File.WriteAllText(GlobalSettingsPath, "[QueryURL]\nAddress=" + address + "\nParameters=" + parameters + "\n");
         }
 
+        /// <summary>
+        /// A loopback port that nothing listens on until it is handed to a listener.
+        /// </summary>
         public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -24,18 +27,6 @@ namespace AddIn.Service.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
-        }
-
-        static int closedPort;
-
-        /// <summary>
-        /// A loopback port that nothing listens on, so every call of the service to it is refused.
-        /// </summary>
-        public static int ClosedPort()
-        {
-            if (closedPort == 0)
-                closedPort = FreePort();
-            return closedPort;
         }
 
         static string standInUrl;
