@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -8,14 +9,18 @@ using Xunit;
 
 namespace AddIn.Service.Tests
 {
-    public class AnalysisTests
+    public class AnalysisTests : IDisposable
     {
+        public void Dispose()
+        {
+            TestFiles.StopTimers();
+        }
+
         [Fact]
         public void QueuedEmailGetsCategoriesFlagsTagsFormsAndResultFiles()
         {
             string url = TestFiles.StartEmailSecStandIn();
-            var functions = new AddInFunctions();
-            functions.InitializeProcess();
+            AddInFunctions functions = TestFiles.InitializeProcess();
 
             // An email as the add-in queues it, loaded as GetEmailsToAnalyzeFromJsonFiles loads it.
             string queued = @"{""domains"":[
@@ -58,8 +63,7 @@ namespace AddIn.Service.Tests
         public void UnknownAndEmptyServerCategoriesStayNotInGtiDatabase()
         {
             TestFiles.StartEmailSecStandIn();
-            var functions = new AddInFunctions();
-            functions.InitializeProcess();
+            AddInFunctions functions = TestFiles.InitializeProcess();
             var email = new AddInEmailProperties();
             JsonConvert.PopulateObject(@"{""domains"":[{""domain"":""unrated.example"",""category"":"""",""isSenderDomain"":true,""links"":[
                 {""href"":""http://unknown.example/"",""domain"":""unknown.example"",""category"":""""}]}]}", email);

@@ -7,8 +7,13 @@ using Xunit;
 
 namespace AddIn.Service.Tests
 {
-    public class KeepaliveTests
+    public class KeepaliveTests : IDisposable
     {
+        public void Dispose()
+        {
+            TestFiles.StopTimers();
+        }
+
         // The folder that the keepalive builds for the stand-in session's user.
         static readonly string userPath = @"C:\Users\" + Environment.UserName + @"\AppData\Local\FTD_HoBBiT\EmailSec";
 
@@ -27,7 +32,7 @@ namespace AddIn.Service.Tests
             PrepareUserFolder("[EmailSec]\nComputer_UID=computer-uid-1\nComputer_OID=computer-oid-1\nComputer_OID_For_Reports=computer-oid-1\n");
             string settingsFile = Path.Combine(userPath, "settings.json");
 
-            new AddInFunctions().InitializeProcess();
+            TestFiles.InitializeProcess();
             for (int i = 0; i < 200 && !File.Exists(settingsFile); i++)
                 Thread.Sleep(100);
             Thread.Sleep(500);
@@ -47,8 +52,7 @@ namespace AddIn.Service.Tests
         {
             TestFiles.StartEmailSecStandIn();
             PrepareUserFolder("[EmailSec]\nSubscriber_UID=subscriber-1\n");
-            var functions = new AddInFunctions();
-            functions.InitializeProcess();
+            AddInFunctions functions = TestFiles.InitializeProcess();
 
             // The calls of one keepalive tick for this user.
             AddInAPIFunctions.GetReportMessagesAndSaveToJson(userPath, functions.GlobalServerSettings.queryTimeout);

@@ -9,15 +9,20 @@ using Xunit;
 
 namespace AddIn.Service.Tests
 {
-    public class ServiceStartTests
+    public class ServiceStartTests : IDisposable
     {
+        public void Dispose()
+        {
+            TestFiles.StopTimers();
+        }
+
         [Fact]
         public void InitializeProcessSetsTheQueryUrlFromGlobalSettings()
         {
             string address = "http://127.0.0.1:" + TestFiles.FreePort() + "/api";
             TestFiles.WriteGlobalSettings(address, "key=1&action=");
 
-            new AddInFunctions().InitializeProcess();
+            TestFiles.InitializeProcess();
 
             Assert.Equal(address + "?key=1&action=", AddInFunctions.EmailSecQueryURL);
         }

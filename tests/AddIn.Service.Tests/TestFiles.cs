@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using AddIn.Service.AddIn;
 
@@ -27,6 +28,32 @@ namespace AddIn.Service.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+
+        static AddInFunctions started;
+
+        /// <summary>
+        /// Runs InitializeProcess as the service's start does, after stopping the timers of the
+        /// instance that an earlier test started, so that only this test's ticks reach the user folder.
+        /// </summary>
+        public static AddInFunctions InitializeProcess()
+        {
+            StopTimers();
+            started = new AddInFunctions();
+            started.InitializeProcess();
+            return started;
+        }
+
+        /// <summary>
+        /// AddInFunctions has no stop of its own, so its timers are disposed through reflection.
+        /// </summary>
+        public static void StopTimers()
+        {
+            if (started == null)
+                return;
+            foreach (string timer in new[] { "_addinKeepaliveTimer", "_analysisTimer" })
+                ((IDisposable)typeof(AddInFunctions).GetField(timer, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(started)).Dispose();
+            started = null;
         }
 
         static string standInUrl;
