@@ -93,11 +93,11 @@ namespace AddIn.Service
             
 
             // Runs only when the date has changed since the last save, not on the first save. It
-            // scans LogsDir itself, not the source subfolder.
+            // scans the source subfolder.
             if (!string.IsNullOrEmpty(fileName) && fileName != cFileName)
             {
                 #region delete old logs
-                var ld = new DirectoryInfo(FSHelper.LogsDir);
+                var ld = new DirectoryInfo(Path.Combine(FSHelper.LogsDir, source));
                 foreach (var fi in ld.GetFiles())
                 {
                     if (!logFileNames.Contains(fi.Name))

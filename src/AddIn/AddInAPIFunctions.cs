@@ -166,14 +166,17 @@ namespace AddIn.Service.AddIn
                         dynamic data = JToken.Parse(result);
                         // If Items is absent, data.Items is null and .Count throws
                         // RuntimeBinderException. A non-string entry also throws when it is added
-                        // to List<string>. Either way the exception is swallowed, and any entries
-                        // already added stay in the list.
+                        // to List<string>, and a reply that is not JSON throws JsonReaderException.
+                        // Each exception is swallowed, and any entries already added stay in the list.
                         for (int i = 0; i < data.Items.Count; i++)
                         {
                             queryResult.Add(data.Items[i].Value);
                         }
                     }
                     catch (RuntimeBinderException)
+                    {
+                    }
+                    catch (JsonReaderException)
                     {
                     }
                 }

@@ -34,6 +34,7 @@ namespace AddIn.Service.AddIn
 
 		Timer _addinKeepaliveTimer;
 		Timer _analysisTimer;
+		readonly object _analysisLock = new object();
 
 		public AddInFunctions()
 		{
@@ -174,10 +175,13 @@ namespace AddIn.Service.AddIn
 		/// <summary>
 		/// Errors in the loop are caught once for the whole batch. If analysis of one email throws,
 		/// that email and the rest stay in the list and are retried on the next tick. Their source
-		/// files are already deleted, so the list is the only copy.
+		/// files are already deleted, so the list is the only copy. A tick that comes while the
+		/// previous one still runs is skipped.
 		/// </summary>
 		private void AnalysisTimerOnTime(object sender, System.Timers.ElapsedEventArgs args)
 		{
+			if (!System.Threading.Monitor.TryEnter(_analysisLock))
+				return;
 			try
 			{
 				GetEmailsToAnalyzeFromJsonFiles();
@@ -199,25 +203,33 @@ namespace AddIn.Service.AddIn
 				Logger.Log("AddInFunctions.AnalysisTimerOnTime()", ex.Message, false);
 				Logger.Log("AddInFunctions.AnalysisTimerOnTime()", ex.StackTrace, false);
 			}
+			finally
+			{
+				System.Threading.Monitor.Exit(_analysisLock);
+			}
 		}
 
 		/// <summary>
 		/// For each active user, each queued file in
-		/// &lt;profile&gt;\FTD_HoBBiT\EmailSec\Email_analysis_paths\Outlook is loaded into
+		/// &lt;profile&gt;\AppData\Local\FTD_HoBBiT\EmailSec\Email_analysis_paths\Outlook is loaded into
 		/// EmailsToAnalyzeList and deleted. Files whose names start with "EmailCheck" are skipped,
-		/// and so is any email that already has an EmailCheck_&lt;name&gt;_Done.json marker.
+		/// and so is any email that already has an EmailCheck_&lt;name&gt;_Done.json marker. A file
+		/// that does not parse is logged and left for a later tick.
 		/// </summary>
 		void GetEmailsToAnalyzeFromJsonFiles()
 		{
 			try
 			{
 				Logger.Log("AddInFunctions::GetEmailsToAnalyzeFromJsonFiles()", "", false);
-				foreach (string username in ActiveUserNames)
+				string[] userNames;
+				lock (ActiveUserNames)
+					userNames = ActiveUserNames.ToArray();
+				foreach (string username in userNames)
 				{
 					string userProfilePath = GetUserProfilePath(username);
 					if (string.IsNullOrEmpty(userProfilePath) == false)
 					{
-						string analysisPath = Path.Combine(userProfilePath, "FTD_HoBBiT", "EmailSec", "Email_analysis_paths", "Outlook");
+						string analysisPath = Path.Combine(userProfilePath, "AppData", "Local", "FTD_HoBBiT", "EmailSec", "Email_analysis_paths", "Outlook");
 						// Path.Combine never returns an empty string here, so this fallback is not
 						// taken.
 						if (string.IsNullOrEmpty(analysisPath) == true)
@@ -245,7 +257,15 @@ namespace AddIn.Service.AddIn
 
 										// The file name without extension becomes emailItemId,
 										// overriding any value the JSON set.
-										JsonConvert.PopulateObject(jasonFileContent, email);
+										try
+										{
+											JsonConvert.PopulateObject(jasonFileContent, email);
+										}
+										catch (JsonException ex)
+										{
+											Logger.Log("AddInFunctions::GetEmailsToAnalyzeFromJsonFiles() Failed to parse " + foundEmail, ex.Message, false);
+											continue;
+										}
 
 										email.emailAnalysisPath = analysisPath;
 										email.emailItemId = fileName;
@@ -284,15 +304,18 @@ namespace AddIn.Service.AddIn
 			try
 			{
 				Logger.Log("AddInFunctions::UpdateActiveUsersList()", "Started", true);
-				ActiveUserNames.Clear();
-
-				var manager = new TerminalServicesManager();
-				foreach (ITerminalServicesSession session in manager.GetSessions())
+				lock (ActiveUserNames)
 				{
-					if (string.IsNullOrEmpty(session.UserName) == false &&
-					    session.ConnectionState == ConnectionState.Active)
+					ActiveUserNames.Clear();
+
+					var manager = new TerminalServicesManager();
+					foreach (ITerminalServicesSession session in manager.GetSessions())
 					{
-						ActiveUserNames.Add(session.UserName);
+						if (string.IsNullOrEmpty(session.UserName) == false &&
+						    session.ConnectionState == ConnectionState.Active)
+						{
+							ActiveUserNames.Add(session.UserName);
+						}
 					}
 				}
 				Logger.Log("AddInFunctions::UpdateActiveUsersList() ", string.Format("Successfully ended with active users count: {0}", ActiveUserNames.Count), true);
@@ -328,6 +351,7 @@ namespace AddIn.Service.AddIn
 						return null;
 
 					string userprofile = subKey.GetValue("ProfileImagePath") as string;
+					subKey.Close();
 
 					Logger.Log("AddInFunctions::GetUserProfilePath()",
 						"Successfully ended with userprofile: " + userprofile + " for user: " + userName, true);

@@ -70,53 +70,50 @@ namespace AddIn.Service.AddIn
                 Logger.Log("Message", lException.Message ?? "");
                 Logger.Log("Stack Trace", lException.StackTrace ?? "");
             }
-            //set it to SSL3 through TLS1.3
+            //set it to TLS through TLS1.3
             success = false;
             try
             {
-                System.Net.ServicePointManager.SecurityProtocol = (SecurityProtocolType) 0x3ff0;
+                System.Net.ServicePointManager.SecurityProtocol = (SecurityProtocolType) 0x3fc0;
                 success = true;
             }
             catch { }
-            //try set to SSL, TLS, TLS1.1 and TLS1.2
+            //try set to TLS, TLS1.1 and TLS1.2
             if (!success)
             {
                 try
                 {
-                    System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3
-                    | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                    System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                     success = true;
                 }
                 catch { }
             }
-            //set it to SSL and TLS1.1
+            //set it to TLS and TLS1.1
             if (!success)
             {
                 try
                 {
-                    System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3
-                    | SecurityProtocolType.Tls | SecurityProtocolType.Tls11;
+                    System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11;
                     success = true;
                 }
                 catch { }
             }
-            //set it to SSL and TLS
+            //set it to TLS
             if (!success)
             {
                 try
                 {
-                    System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3
-                    | SecurityProtocolType.Tls;
+                    System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
                     success = true;
                 }
                 catch { }
             }
-            //if not just set SSL at this point
+            //if not just set TLS at this point
             if (!success)
             {
                 try
                 {
-                    System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
+                    System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
                     success = true;
                 }
                 catch { }

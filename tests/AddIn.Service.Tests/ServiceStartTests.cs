@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Reflection;
 using System.Threading;
 using AddIn.Service.AddIn;
 using AddIn.Service.INI;
@@ -25,6 +27,8 @@ namespace AddIn.Service.Tests
             TestFiles.InitializeProcess();
 
             Assert.Equal(address + "?key=1&action=", AddInFunctions.EmailSecQueryURL);
+            // The settings request set the protocols, without SSL 3.0.
+            Assert.Equal((SecurityProtocolType)0, ServicePointManager.SecurityProtocol & SecurityProtocolType.Ssl3);
         }
 
         [Fact]
@@ -62,6 +66,28 @@ namespace AddIn.Service.Tests
             string[] lines = File.ReadAllLines(logFile);
             Assert.Contains(lines, l => l.EndsWith("AddInFunctions - LoggerTest plain " + mark));
             Assert.DoesNotContain(lines, l => l.Contains("debug " + mark));
+        }
+
+        [Fact]
+        public void LogWriterPrunesOnlyItsOwnOldLogsWhenTheDateChanges()
+        {
+            string source = "DateChangeTest";
+            string oldLog = Path.Combine(FSHelper.LogsDir, source, source + "_2000-01-01.txt");
+            string otherFile = Path.Combine(FSHelper.LogsDir, source + ".txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(oldLog));
+            File.WriteAllText(oldLog, "");
+            File.WriteAllText(otherFile, "");
+            var writer = new LogWriter(source);
+            // The last save was on 2000-01-01, so the next save sees the date change.
+            typeof(LogWriter).GetField("fileName", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(writer, source + "_2000-01-01.txt");
+
+            writer.Log("line", false);
+            Thread.Sleep(4500);
+
+            Assert.False(File.Exists(oldLog));
+            Assert.True(File.Exists(otherFile));
+            File.Delete(otherFile);
+            Directory.Delete(Path.GetDirectoryName(oldLog), true);
         }
     }
 }
