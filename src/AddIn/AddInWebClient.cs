@@ -108,16 +108,6 @@ namespace AddIn.Service.AddIn
                 }
                 catch { }
             }
-            //if not just set TLS at this point
-            if (!success)
-            {
-                try
-                {
-                    System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
-                    success = true;
-                }
-                catch { }
-            }
             //if not just set SystemDefault at this point
             if (!success)
             {
