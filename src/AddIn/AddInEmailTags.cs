@@ -10,30 +10,30 @@ namespace AddIn.Service.AddIn
     public class AddInEmailTags
     {
         #region Private Fields
-        private List<int> hf;
-        private List<string> hg;
-        private List<int> hh;
-        private bool hi;
-        private List<LinkNumberInAttachmentType> hj;
-        private bool hk;
-        private bool hl;
-        private bool hm;
-        private bool hn;
-        private List<int> ho;
-        private List<int> hp;
-        private List<int> hq;
-        private bool hr;
-        private bool hs;
-        private bool ht;
-        private bool hu;
-        private List<int> hv;
-        private List<int> hw;
-        private bool hx;
-        private bool hy;
-        private bool hz;
-        private bool ia;
-        private bool ib;
-        private bool ic;
+        private List<int> _link_mismatch;
+        private List<string> _suspicious_words_in_mail;
+        private List<int> _links_in_pictures;
+        private bool _first_time_seen;
+        private List<LinkNumberInAttachmentType> _link_number_in_attachment;
+        private bool _spf_fail;
+        private bool _dkim_fail;
+        private bool _dmarc_fail;
+        private bool _ip_out_of_range;
+        private List<int> _suspicious_domains_by_extension;
+        private List<int> _suspicious_attachments;
+        private List<int> _suspicious_attachments_by_commands;
+        private bool _suspicious_sender_domain_by_extension;
+        private bool _risky_category_in_first_email;
+        private bool _form_or_shortener_in_first_email;
+        private bool _form_or_shortener_in_any_email;
+        private List<int> _suspicious_domains_by_category;
+        private List<int> _malicious_domains_by_category;
+        private bool _macro_analysis;
+        private bool _html_form_analysis;
+        private bool _html_attachment_form_analysis;
+        private bool _reported_by_user;
+        private bool _reported_by_addin;
+        private bool _risky_email;
         #endregion Private Fields
 
         #region Constructors
@@ -120,8 +120,8 @@ namespace AddIn.Service.AddIn
         {
             // The setter swaps the whole list, so a caller can replace the empty list from the
             // constructor with null or with a shared list.
-            get { return hf; }
-            set { hf = value; }
+            get { return _link_mismatch; }
+            set { _link_mismatch = value; }
         }
 
 
@@ -131,15 +131,15 @@ namespace AddIn.Service.AddIn
         /// </summary>
         public List<string> suspicious_words_in_mail
         {
-            get { return hg; }
-            set { hg = value; }
+            get { return _suspicious_words_in_mail; }
+            set { _suspicious_words_in_mail = value; }
         }
 
 
         public List<int> links_in_pictures
         {
-            get { return hh; }
-            set { hh = value; }
+            get { return _links_in_pictures; }
+            set { _links_in_pictures = value; }
         }
 
         /// <summary>
@@ -147,8 +147,8 @@ namespace AddIn.Service.AddIn
         /// </summary>
         public bool first_time_seen
         {
-            get { return hi; }
-            set { hi = value; }
+            get { return _first_time_seen; }
+            set { _first_time_seen = value; }
         }
 
         /// <summary>
@@ -159,8 +159,8 @@ namespace AddIn.Service.AddIn
         {
             // Each entry pairs an attachment index with the link count found in it, for example
             // attachment 2 with 5 links gives {attachment_index:2,count:5}.
-            get { return hj; }
-            set { hj = value; }
+            get { return _link_number_in_attachment; }
+            set { _link_number_in_attachment = value; }
         }
 
         /// <summary>
@@ -168,8 +168,8 @@ namespace AddIn.Service.AddIn
         /// </summary>
         public bool spf_fail
         {
-            get { return hk; }
-            set { hk = value; }
+            get { return _spf_fail; }
+            set { _spf_fail = value; }
         }
 
         /// <summary>
@@ -177,8 +177,8 @@ namespace AddIn.Service.AddIn
         /// </summary>
         public bool dkim_fail
         {
-            get { return hl; }
-            set { hl = value; }
+            get { return _dkim_fail; }
+            set { _dkim_fail = value; }
         }
 
         /// <summary>
@@ -186,8 +186,8 @@ namespace AddIn.Service.AddIn
         /// </summary>
         public bool dmarc_fail
         {
-            get { return hm; }
-            set { hm = value; }
+            get { return _dmarc_fail; }
+            set { _dmarc_fail = value; }
         }
 
         /// <summary>
@@ -195,8 +195,8 @@ namespace AddIn.Service.AddIn
         /// </summary>
         public bool ip_out_of_range
         {
-            get { return hn; }
-            set { hn = value; }
+            get { return _ip_out_of_range; }
+            set { _ip_out_of_range = value; }
         }
 
         /// <summary>
@@ -205,8 +205,8 @@ namespace AddIn.Service.AddIn
         public List<int> suspicious_domains_by_extension
         {
             // Entries are indexes of links, not of attachments, unlike suspicious_attachments.
-            get { return ho; }
-            set { ho = value; }
+            get { return _suspicious_domains_by_extension; }
+            set { _suspicious_domains_by_extension = value; }
         }
 
         /// <summary>
@@ -216,8 +216,8 @@ namespace AddIn.Service.AddIn
         {
             // Entries are attachment indexes, matching attachment_index in
             // link_number_in_attachment.
-            get { return hp; }
-            set { hp = value; }
+            get { return _suspicious_attachments; }
+            set { _suspicious_attachments = value; }
         }
 
         /// <summary>
@@ -225,8 +225,8 @@ namespace AddIn.Service.AddIn
         /// </summary>
         public List<int> suspicious_attachments_by_commands
         {
-            get { return hq; }
-            set { hq = value; }
+            get { return _suspicious_attachments_by_commands; }
+            set { _suspicious_attachments_by_commands = value; }
         }
 
         /// <summary>
@@ -234,8 +234,8 @@ namespace AddIn.Service.AddIn
         /// </summary>
         public bool suspicious_sender_domain_by_extension
         {
-            get { return hr; }
-            set { hr = value; }
+            get { return _suspicious_sender_domain_by_extension; }
+            set { _suspicious_sender_domain_by_extension = value; }
         }
 
         /// <summary>
@@ -244,8 +244,8 @@ namespace AddIn.Service.AddIn
         /// </summary>
         public bool risky_category_in_first_email
         {
-            get { return hs; }
-            set { hs = value; }
+            get { return _risky_category_in_first_email; }
+            set { _risky_category_in_first_email = value; }
         }
 
         /// <summary>
@@ -254,8 +254,8 @@ namespace AddIn.Service.AddIn
         /// </summary>
         public bool form_or_shortener_in_first_email
         {
-            get { return ht; }
-            set { ht = value; }
+            get { return _form_or_shortener_in_first_email; }
+            set { _form_or_shortener_in_first_email = value; }
         }
 
         /// <summary>
@@ -264,8 +264,8 @@ namespace AddIn.Service.AddIn
         /// </summary>
         public bool form_or_shortener_in_any_email
         {
-            get { return hu; }
-            set { hu = value; }
+            get { return _form_or_shortener_in_any_email; }
+            set { _form_or_shortener_in_any_email = value; }
         }
 
         /// <summary>
@@ -274,8 +274,8 @@ namespace AddIn.Service.AddIn
         /// </summary>
         public List<int> suspicious_domains_by_category
         {
-            get { return hv; }
-            set { hv = value; }
+            get { return _suspicious_domains_by_category; }
+            set { _suspicious_domains_by_category = value; }
         }
 
         /// <summary>
@@ -283,16 +283,16 @@ namespace AddIn.Service.AddIn
         /// </summary>
         public List<int> malicious_domains_by_category
         {
-            get { return hw; }
-            set { hw = value; }
+            get { return _malicious_domains_by_category; }
+            set { _malicious_domains_by_category = value; }
         }
         /// <summary>
         /// If within the file were found a symbols inside of a code
         /// </summary>
         public bool macro_analysis
         {
-            get { return hx; }
-            set { hx = value; }
+            get { return _macro_analysis; }
+            set { _macro_analysis = value; }
         }
 
         /// <summary>
@@ -300,8 +300,8 @@ namespace AddIn.Service.AddIn
         /// </summary>
         public bool html_form_analysis
         {
-            get { return hy; }
-            set { hy = value; }
+            get { return _html_form_analysis; }
+            set { _html_form_analysis = value; }
         }
 
         /// <summary>
@@ -309,8 +309,8 @@ namespace AddIn.Service.AddIn
         /// </summary>
         public bool html_attachment_form_analysis
         {
-            get { return hz; }
-            set { hz = value; }
+            get { return _html_attachment_form_analysis; }
+            set { _html_attachment_form_analysis = value; }
         }
 
         /// <summary>
@@ -318,8 +318,8 @@ namespace AddIn.Service.AddIn
         /// </summary>
         public bool reported_by_user
         {
-            get { return ia; }
-            set { ia = value; }
+            get { return _reported_by_user; }
+            set { _reported_by_user = value; }
         }
 
         /// <summary>
@@ -327,8 +327,8 @@ namespace AddIn.Service.AddIn
         /// </summary>
         public bool reported_by_addin
         {
-            get { return ib; }
-            set { ib = value; }
+            get { return _reported_by_addin; }
+            set { _reported_by_addin = value; }
         }
 
         /// <summary>
@@ -340,8 +340,8 @@ namespace AddIn.Service.AddIn
         {
             // JsonIgnore leaves this value out of the serialized tags, so it stays on the object
             // and is not sent along with the other tags.
-            get { return ic; }
-            set { ic = value; }
+            get { return _risky_email; }
+            set { _risky_email = value; }
         }
 
         #endregion Public Properties
@@ -358,8 +358,8 @@ namespace AddIn.Service.AddIn
         /// Both values start at zero, so an entry that nobody filled in reads as attachment 0 with
         /// 0 links.
         /// </summary>
-        private int ie;
-        private int ig;
+        private int _attachment_index;
+        private int _count;
         #endregion Private Fields
 
         #region Public Properties
@@ -368,16 +368,16 @@ namespace AddIn.Service.AddIn
         /// </summary>
         public int attachment_index
         {
-            get { return this.ie; }
-            set { this.ie = value; }
+            get { return this._attachment_index; }
+            set { this._attachment_index = value; }
         }
         /// <summary>
         /// count
         /// </summary>
         public int count
         {
-            get { return this.ig; }
-            set { this.ig = value; }
+            get { return this._count; }
+            set { this._count = value; }
         }
 		#endregion Public Properties
 		#region Constructor
