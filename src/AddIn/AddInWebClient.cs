@@ -5,18 +5,18 @@ using System.Text;
 
 namespace AddIn.Service.AddIn
 {
-    class WebClientWthTimeout : WebClient
+    class WebClientWithTimeout : WebClient
     {
-        private int timeoutinMils;
+        private int timeoutInMilliseconds;
         public int Timeout
         {
             get 
             {
-                return timeoutinMils;
+                return timeoutInMilliseconds;
             }
             set
             {
-                timeoutinMils = value;
+                timeoutInMilliseconds = value;
             }
         }
 
@@ -130,7 +130,7 @@ namespace AddIn.Service.AddIn
             {
                 CheckForSecurityProtocol();
                 InitiateSSLTrust();
-                using (var client = new WebClientWthTimeout())
+                using (var client = new WebClientWithTimeout())
                 {
                     client.Timeout = (timeout == 0 ? (8 * 1000) : timeout * 1000); //converting seconds to ms
                     client.Proxy = WebRequest.GetSystemWebProxy();
@@ -155,7 +155,7 @@ namespace AddIn.Service.AddIn
             {
                 CheckForSecurityProtocol();
                 InitiateSSLTrust();
-                using (var client = new WebClientWthTimeout())
+                using (var client = new WebClientWithTimeout())
                 {
                    client.Timeout = (timeout == 0 ? (8 * 1000) : timeout * 1000); //converting seconds to ms
                     client.Proxy = WebRequest.GetSystemWebProxy();
