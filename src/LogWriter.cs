@@ -78,23 +78,22 @@ namespace AddIn.Service
                 return;
             }
 
-            string cFileName = GetFileName();
+            string currentFileName = GetFileName();
 
             var logFileNames = new List<string>();
-            logFileNames.Add(cFileName);
+            logFileNames.Add(currentFileName);
             // Keeps names for today and the six days before, such as
             // "AddInFunctions_yyyy-MM-dd.txt".
             for (int i = 0; i < 6; i++)
             {
-                int gigu = -1 * (i + 1);
-                logFileNames.Add(source + "_" + DateTime.Now.AddDays(gigu).ToString("yyyy-MM-dd") + ".txt");
+                logFileNames.Add(source + "_" + DateTime.Now.AddDays(-(i + 1)).ToString("yyyy-MM-dd") + ".txt");
             }
 
             
 
             // Runs only when the date has changed since the last save, not on the first save. It
             // scans the source subfolder.
-            if (!string.IsNullOrEmpty(fileName) && fileName != cFileName)
+            if (!string.IsNullOrEmpty(fileName) && fileName != currentFileName)
             {
                 #region delete old logs
                 var ld = new DirectoryInfo(Path.Combine(FSHelper.LogsDir, source));
@@ -110,11 +109,11 @@ namespace AddIn.Service
                     }
                 }
                 #endregion
-                fileName = cFileName;
+                fileName = currentFileName;
             }
             else
             {
-                fileName = cFileName;
+                fileName = currentFileName;
             }
 
 
@@ -132,14 +131,14 @@ namespace AddIn.Service
         {
             try
             {
-                string[] tmpFiles = Directory.GetFiles(logsPath);
-                DateTime dateToday = DateTime.Now.AddDays(-2);
+                string[] logFiles = Directory.GetFiles(logsPath);
+                DateTime twoDaysAgo = DateTime.Now.AddDays(-2);
 
-                foreach (var file in tmpFiles)
+                foreach (var file in logFiles)
                 {
-                    var crTime = new FileInfo(file);
-                    if (crTime.CreationTime < dateToday)
-                        crTime.Delete();
+                    var fileInfo = new FileInfo(file);
+                    if (fileInfo.CreationTime < twoDaysAgo)
+                        fileInfo.Delete();
                 }
             }
             catch (Exception)
