@@ -23,11 +23,8 @@ namespace AddIn.Service.AddIn
             string queryResult = null;
             try
             {
-                string result;
-
-                string queryUrl = AddInFunctions.EmailSecQueryURL;
-                result = AddInWebClient.GetRequest(
-                    queryUrl,
+                string result = AddInWebClient.GetRequest(
+                    AddInFunctions.EmailSecQueryURL,
                     queryTimeout);
 
                 if (!string.IsNullOrWhiteSpace(result))
@@ -87,33 +84,31 @@ namespace AddIn.Service.AddIn
                 if (!string.IsNullOrEmpty(Computer_UID) && !string.IsNullOrEmpty(Computer_OID))
                 {
                     // read current status first
-                    dynamic m = new ExpandoObject();
-                    m.Subscriber_UID = Subscriber_UID;
-                    m.Subscriber_OID = Subscriber_OID;
-                    m.Computer_UID = Computer_UID;
-                    m.Computer_OID = Computer_OID;
+                    dynamic request = new ExpandoObject();
+                    request.Subscriber_UID = Subscriber_UID;
+                    request.Subscriber_OID = Subscriber_OID;
+                    request.Computer_UID = Computer_UID;
+                    request.Computer_OID = Computer_OID;
 
                     // None of these values can be null, because INIReadValue is given "" as its
                     // default, so NullValueHandling removes nothing here.
-                    string jsonData1 = JsonConvert.SerializeObject(m, Formatting.Indented,
+                    string jsonData = JsonConvert.SerializeObject(request, Formatting.Indented,
                         new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
-
-                    string result1;
 
                     // This assumes EmailSecQueryURL ends with a separator, since the action name
                     // is appended directly.
                     string queryUrl = AddInFunctions.EmailSecQueryURL + "UpdateComputerStatus";
-                    result1 = AddInWebClient.PostRequest(
+                    string result = AddInWebClient.PostRequest(
                         queryUrl,
                         "application/json",
-                        jsonData1,
+                        jsonData,
                         queryTimeout);
 
-                    if (!string.IsNullOrWhiteSpace(result1))
+                    if (!string.IsNullOrWhiteSpace(result))
                     {
                         // Log the Response received:
-                        Logger.Log("Response", "Status value is: " + Computer_OID + ", " + Computer_UID + ",  " + result1, true);
-                        dynamic data = JToken.Parse(result1);
+                        Logger.Log("Response", "Status value is: " + Computer_OID + ", " + Computer_UID + ",  " + result, true);
+                        dynamic data = JToken.Parse(result);
                         // An empty or missing Items array returns false before Add_In_Status is
                         // read. A missing member on a dynamic JObject yields null rather than
                         // throwing. A non-boolean Add_In_Status throws during binding, and the
@@ -154,8 +149,7 @@ namespace AddIn.Service.AddIn
             {
                 string queryUrl = AddInFunctions.EmailSecQueryURL + "GetSafeSenders";
 
-                string result;
-                result = AddInWebClient.GetRequest(queryUrl, queryTimeout);
+                string result = AddInWebClient.GetRequest(queryUrl, queryTimeout);
 
                 // An empty response skips parsing, but the auto-approve request below still runs.
                 if (!string.IsNullOrEmpty(result))
@@ -255,16 +249,15 @@ namespace AddIn.Service.AddIn
             string queryResult = null;
             try
             {
-                dynamic ars = new ExpandoObject();
-                ars.Domains_Or_Links = domainsOrLinks;
+                dynamic request = new ExpandoObject();
+                request.Domains_Or_Links = domainsOrLinks;
                 // Formatting.None sends a compact body, e.g. {"Domains_Or_Links":["a.com"]}.
-                string arsList = JsonConvert.SerializeObject(ars, Formatting.None);
+                string jsonData = JsonConvert.SerializeObject(request, Formatting.None);
 
-                string result;
-                result = AddInWebClient.PostRequest(
+                string result = AddInWebClient.PostRequest(
                     AddInFunctions.EmailSecQueryURL + "GetDomainsCategory",
                     "application/json",
-                    arsList,
+                    jsonData,
                     queryTimeout);
 
                 if (!string.IsNullOrEmpty(result))
@@ -295,8 +288,7 @@ namespace AddIn.Service.AddIn
             string queryResult = null;
             try
             {
-                string result;
-                result = AddInWebClient.GetRequest(
+                string result = AddInWebClient.GetRequest(
                     queryUrl,
                     2);    // 2 second timeout
 
@@ -340,16 +332,15 @@ namespace AddIn.Service.AddIn
 
                 if (!string.IsNullOrEmpty(Computer_OID_for_Reports))
                 {
-                    dynamic ars = new ExpandoObject();
-                    ars.Computer_OID = Computer_OID_for_Reports;
-                    string arsList = JsonConvert.SerializeObject(ars, Formatting.Indented,
+                    dynamic request = new ExpandoObject();
+                    request.Computer_OID = Computer_OID_for_Reports;
+                    string jsonData = JsonConvert.SerializeObject(request, Formatting.Indented,
                         new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
 
-                    string result;
-                    result = AddInWebClient.PostRequest(
+                    string result = AddInWebClient.PostRequest(
                         AddInFunctions.EmailSecQueryURL + "GetReportMessages",
                         "application/json",
-                        arsList,
+                        jsonData,
                         queryTimeout);
 
                     if (!string.IsNullOrEmpty(result))
@@ -414,15 +405,14 @@ namespace AddIn.Service.AddIn
             {
                 string localFolderPath = Path.Combine(addinLocalAppPath, AddInFolderNames.FolderNameReports);
 
-                dynamic ars = new ExpandoObject();
-                ars.File_Type = "Delete";
-                string arsList = JsonConvert.SerializeObject(ars, Formatting.None);
+                dynamic request = new ExpandoObject();
+                request.File_Type = "Delete";
+                string jsonData = JsonConvert.SerializeObject(request, Formatting.None);
 
-                string result;
-                result = AddInWebClient.PostRequest(
+                string result = AddInWebClient.PostRequest(
                     AddInFunctions.EmailSecQueryURL + "GetReportFiles",
                     "application/json",
-                    arsList,
+                    jsonData,
                     queryTimeout);
 
                 if (!string.IsNullOrEmpty(result))
@@ -471,11 +461,10 @@ namespace AddIn.Service.AddIn
             {
                 string localFolderPath = Path.Combine(addinLocalAppPath, AddInFolderNames.FolderNameReports);
 
-                string result;
                 // This posts an empty body to the endpoint that the delete list queries with
                 // File_Type set to "Delete". The two requests differ only in that body, and they
                 // save to different local files.
-                result = AddInWebClient.PostRequest(
+                string result = AddInWebClient.PostRequest(
                     AddInFunctions.EmailSecQueryURL + "GetReportFiles",
                     "application/json",
                     "",
