@@ -129,22 +129,22 @@ namespace AddIn.Service.AddIn
                             dynamic jsonObject = JToken.Parse(jsonResult);
                             //reads all the links and check their status
                             foreach (var domainItem in domains)
-                                foreach (var linkItemitem in domainItem.links)
-                                    if (linkItemitem.category == "" || linkItemitem.category == "Not in GTI database yet")
+                                foreach (var linkItem in domainItem.links)
+                                    if (linkItem.category == "" || linkItem.category == "Not in GTI database yet")
                                     {
                                         // A trusted domain matches itself or any subdomain. With
                                         // "example.com" trusted, "mail.example.com" matches but
                                         // "badexample.com" does not, because of the leading dot.
-                                        if (phishing_email_addin_trusted_domains.Any(t => linkItemitem.domain.Equals(t) || linkItemitem.domain.EndsWith("." + t)) || linkItemitem.isDomainInExceptionList)
+                                        if (phishing_email_addin_trusted_domains.Any(t => linkItem.domain.Equals(t) || linkItem.domain.EndsWith("." + t)) || linkItem.isDomainInExceptionList)
                                         {
                                             // Trusted and excepted links are settled locally and
                                             // are never read from the server response.
-                                            linkItemitem.category = "Trusted";
+                                            linkItem.category = "Trusted";
                                         }
                                         else
                                         {
                                             //give the category from the server response or set it to unknown if not found
-                                            linkItemitem.category = jsonObject.data[linkItemitem.href] != null ? jsonObject.data[linkItemitem.href].category : "Not in GTI database yet";
+                                            linkItem.category = jsonObject.data[linkItem.href] != null ? jsonObject.data[linkItem.href].category : "Not in GTI database yet";
                                         }
                                     }
                             //reads all the domains and check their status

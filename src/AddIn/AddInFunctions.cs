@@ -66,20 +66,20 @@ namespace AddIn.Service.AddIn
 				if (GlobalSettingsINI.INIReadValue("QueryURL", "Address", "") == "")
 					throw new Exception("AddInFunctions::InitializeProcess() Failed to find GlobalSettings.ini file in " + Path.Combine(AddinGlobalAppPath, "GlobalSettings.ini"));
 
-				string fieldValue = GlobalSettingsINI.INIReadValue("QueryURL", "Address", "");
-				string fieldValue2 = GlobalSettingsINI.INIReadValue("QueryURL", "Parameters", "");
+				string queryAddress = GlobalSettingsINI.INIReadValue("QueryURL", "Address", "");
+				string queryParameters = GlobalSettingsINI.INIReadValue("QueryURL", "Parameters", "");
 				// Reads the same keys a second time; a value that was empty on the first read must
 				// also be empty on the second for this to throw.
-				if (fieldValue.Equals("") || fieldValue2.Equals(""))
+				if (queryAddress.Equals("") || queryParameters.Equals(""))
 				{
-					fieldValue = GlobalSettingsINI.INIReadValue("QueryURL", "Address", "");
-					fieldValue2 = GlobalSettingsINI.INIReadValue("QueryURL", "Parameters", "");
-					if (fieldValue.Equals("") || fieldValue2.Equals(""))
+					queryAddress = GlobalSettingsINI.INIReadValue("QueryURL", "Address", "");
+					queryParameters = GlobalSettingsINI.INIReadValue("QueryURL", "Parameters", "");
+					if (queryAddress.Equals("") || queryParameters.Equals(""))
 						throw new Exception(
 							"AddInFunctions::InitializeProcess() Failed to get URL or query parameters from settings file: " +
 							Path.Combine(AddinGlobalAppPath, "GlobalSettings.ini"));
 				}
-				EmailSecQueryURL = fieldValue + "?" + fieldValue2;
+				EmailSecQueryURL = queryAddress + "?" + queryParameters;
 
 				// Runs before the timers start, so the first tick already sees
 				// usePMForNetworkAndAnalysis, queryTimeout and trackingKeepaliveTime from the
@@ -246,20 +246,19 @@ namespace AddIn.Service.AddIn
 									if (File.Exists(Path.Combine(analysisPath, "EmailCheck_" + fileName + "_Done.json")) ==
 									    false)
 									{
-										string jasonFileContent = "";
+										string jsonFileContent = "";
 										using (StreamReader sr = new StreamReader(foundEmail))
 										{
-											jasonFileContent = sr.ReadToEnd();
+											jsonFileContent = sr.ReadToEnd();
 										}
 
-										AddInEmailProperties email;
-										email = new AddInEmailProperties();
+										AddInEmailProperties email = new AddInEmailProperties();
 
 										// The file name without extension becomes emailItemId,
 										// overriding any value the JSON set.
 										try
 										{
-											JsonConvert.PopulateObject(jasonFileContent, email);
+											JsonConvert.PopulateObject(jsonFileContent, email);
 										}
 										catch (JsonException ex)
 										{
